@@ -303,10 +303,9 @@ namespace AnhangExporter_Nacharchivierung
                                 errorBody += $"Fehler beim entpacken der Zip Datei \"{attachment._Path}\" ({outFilename}) nach \"{exportPfad}\"." + "<br/>";
                                 Error($"Fehler beim kopieren der Datei \"{attachment._Path}\" ({outFilename}) nach \"{exportPfad}\".");
                                 Error("Detaillierte Fehlerbeschreibung: {ex}", ex);
+                                continue;
                             }
 
-                            // The entry is logged even when the copy above threw, so a failed copy
-                            // is also treated as exported on later runs.
                             var writtenFile = new WrittenFile()
                             {
                                 FileName = Path.GetFileName(attachment._Path),
@@ -462,7 +461,7 @@ namespace AnhangExporter_Nacharchivierung
                         // this branch.
                         if (fileExt == ".zip" && AnhangExporterSettings.UnpackZip && ext != ".$00" && ext.Contains("$"))
                         {
-                            HandleZipFile(outFile + ext, ImportPfad,
+                            HandleZipFile(tobitId + ext, ImportPfad,
                                 ExportPfad,
                                 exportedFiles, pfad,
                                 xmlFile,
@@ -544,7 +543,7 @@ namespace AnhangExporter_Nacharchivierung
             _manager = new Manager("AnhangExporter-License", "SOFTWARE");
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             // Only the first feature is checked; a license with no features passes this test.
-            if (_manager.Lizenz.Features.Count > 0 && _manager.Lizenz.Features[0].Name != "AnhangExporter PRO")
+            if (_manager.Lizenz == null || _manager.Lizenz.Features.Count > 0 && _manager.Lizenz.Features[0].Name != "AnhangExporter PRO")
             {
                 Console.WriteLine("AnhangExporter PRO Lizenz benötigt!");
                 return 0;
