@@ -147,6 +147,21 @@ namespace Tests
         }
 
         [Fact]
+        public async Task ValidateAsync_AbgelaufeneTestversionOhneServerWirdVerlängert()
+        {
+            var manager = Store("TestOffline", NewLicense(LicenseTypes.Testversion, DateTime.Today.AddDays(-1)));
+            APIClient.Base = "http://127.0.0.1:1/v2/";
+            await manager.ValidateAsync();
+
+            var geladen = new Manager("TestOffline", "SOFTWARE");
+            Assert.True(geladen.HasIntegrity());
+            Assert.Equal((DateTime.Today.AddDays(LicenseDefinitions.API_ADD_DAYS_IF_UNAVAILABLE), 1), (geladen.Lizenz.RunsUntil, geladen.Lizenz.Erneuert));
+            await geladen.ValidateAsync();
+            Assert.True(geladen.IsValid());
+            Assert.NotNull(new RegistryManager(Registry.CurrentUser).GetValue("SOFTWARE", "AnhangExporter", "Letzteapierneuerung"));
+        }
+
+        [Fact]
         public async Task APIClient_PrüftAntworten()
         {
             using var client = new APIClient();

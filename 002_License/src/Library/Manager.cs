@@ -73,7 +73,7 @@ namespace License.Library
                 if (!_manager.RegistryKeyExists(_path.ToArray()))
                     _manager.CreateRegistryKey(_path.ToArray());
 
-                return _manager.WriteValue("Letzteapierneuerung", DateTime.UtcNow.ToString("MM/dd/yyyy-HHmmss"));
+                return _manager.WriteValue(DateTime.UtcNow.ToString("MM/dd/yyyy-HHmmss"), _path.Append("Letzteapierneuerung").ToArray());
             }
             catch (Exception)
             {
@@ -154,7 +154,7 @@ namespace License.Library
 
                                 if (Lizenz.Erneuert <= LicenseDefinitions.API_TRIES)
                                 {
-                                    Lizenz.RunsUntil = DateTime.Now.AddDays(LicenseDefinitions.API_ADD_DAYS_IF_UNAVAILABLE);
+                                    Lizenz.RunsUntil = DateTime.Today.AddDays(LicenseDefinitions.API_ADD_DAYS_IF_UNAVAILABLE);
                                     Lizenz.Write(CreateIfNotExists());
                                     return;
                                 }
