@@ -183,5 +183,22 @@ namespace Tests
             Assert.Equal(new[] { "Innen.pdf" }, Names(export));
             Assert.Equal(2, Logged(settings, 0).Length);
         }
+
+        [Fact]
+        public void ExportierenFile_ÜberstehtUnlesbaresLogUndKurzeKopfdateien()
+        {
+            string alt = Setup.NewDir(), import = Setup.NewDir(), export = Setup.NewDir();
+            ArchivDatei(alt, "12AA", "Alt.pdf", Pdf);
+            File.WriteAllBytes(Path.Combine(import, "12AB.$00"), new byte[85].Concat(Encoding.ASCII.GetBytes("Rechnung.pdf")).ToArray());
+            File.WriteAllBytes(Path.Combine(import, "12AB.$01"), Pdf);
+            ArchivDatei(import, "12AC", "Rechnung.pdf" + new string('\0', 150), Pdf);
+            var settings = Settings(new CheckPfad { Import = alt, Export = export }, new CheckPfad { Import = import, Export = export });
+            settings.OriginalNamen = true;
+            File.WriteAllText(Path.Combine(settings.XmlDir, settings.Pfade[0].GetLogName() + ".xml"), "<WrittenFile");
+
+            Program.ExportierenFile();
+            Assert.Contains("konnte nicht aus der XML Datei", Assert.Single(Program.Errors));
+            Assert.Equal(new[] { "Rechnung.pdf", "Rechnung_1.pdf" }, Names(export));
+        }
     }
 }

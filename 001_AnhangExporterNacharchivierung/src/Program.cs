@@ -97,7 +97,7 @@ namespace AnhangExporter_Nacharchivierung
 
             buffer = new byte[maxContent];
 
-            using (var fs = new FileStream(filename, FileMode.Open))
+            using (var fs = new FileStream(filename, FileMode.Open, FileAccess.Read))
             {
                 if (fs.Length >= 256)
                 {
@@ -369,9 +369,15 @@ namespace AnhangExporter_Nacharchivierung
                         continue;
                     }
                 }
-                // Unlike the Tobit path, a failed read is not checked here; a null Datei makes the
-                // lookup below throw.
-                var exportedFiles = WrittenFile.GetExported(xmlFile).Datei;
+                var exportedFilesResult = WrittenFile.GetExported(xmlFile);
+                if (!exportedFilesResult.Sucess)
+                {
+                    errorAmount++;
+                    errorBody += "XML Datei konnte nicht gelesen werden<br/>";
+                    Error("Bereits geschriebene Dateien konnte nicht aus der XML Datei unter \"" + xmlFile + "\" gelesen werden. Fehler: " + exportedFilesResult.Message);
+                    continue;
+                }
+                var exportedFiles = exportedFilesResult.Datei;
 
                 var ImportPfad = pfad.Import;
                 var ExportPfad = string.IsNullOrWhiteSpace(pfad.Export) ? AnhangExporterSettings.StandardExportPfad : pfad.Export;
@@ -403,14 +409,12 @@ namespace AnhangExporter_Nacharchivierung
                         int Length = 111;
                         var AnsiByte = new List<byte[]>();
                         var HeaderStrings = new List<string>() { "" };
-                        while (pos < headerFile.Length)
+                        while (pos + ConstPos < headerFile.Length)
                         {
                             var AnsiList = new List<byte>();
                             var i = pos + ConstPos;
-                            // Scans forward from pos + 85 until a zero byte; a record without a
-                            // terminating zero runs past the array end and throws
-                            // IndexOutOfRangeException, which nothing in this method catches.
-                            for (; headerFile[i] != '\0'; i = i + 1)
+                            // Scans forward from pos + 85 until a zero byte or the end of the file.
+                            for (; i < headerFile.Length && headerFile[i] != '\0'; i = i + 1)
                             {
                                 AnsiList.Add(headerFile[i]);
                             }
@@ -505,6 +509,7 @@ namespace AnhangExporter_Nacharchivierung
 
                             if (AnhangExporterSettings.ExportFileTypes.Where(x => x.Equals(Path.GetExtension(exportFile), StringComparison.OrdinalIgnoreCase)).Any())
                             {
+                                exportFile = FindSuitableFileName(exportFile).NewPath;
                                 FileErweiterung.Copy(file, exportFile);
 
                                 var writtenFile = new WrittenFile()
@@ -560,8 +565,8 @@ namespace AnhangExporter_Nacharchivierung
             }
             catch (Exception ex)
             {
-                // If the logger cannot be built, Log stays null and the Log.Information call below
-                // throws.
+                // Without the file the log only goes to the console.
+                Log = new LoggerConfiguration().MinimumLevel.Debug().WriteTo.Console().CreateLogger();
                 errorAmount++;
                 errorBody += "Der Logger konnte nicht erstellt werden!<br/>";
                 Error("Der Logger konnte nicht erstellt werden!");
@@ -653,7 +658,7 @@ namespace AnhangExporter_Nacharchivierung
                 body += successBody;
                 body += "<br/>";
 
-                if (AnhangExporterSettings.MailOnFail == 2)
+                if (AnhangExporterSettings.MailOnFail == 1 || AnhangExporterSettings.MailOnFail == 2)
                 {
                     Mail("AnhangExporter Nacharchivierung", body);
                 }
@@ -816,9 +821,8 @@ namespace AnhangExporter_Nacharchivierung
                                     {
                                         string fileName = Path.GetFileName(entry.FileName);
                                         // Each entry is logged under the zip's own name, so the
-                                        // duplicate check matches the archive, not single files;
-                                        // append failures are ignored here.
-                                        _ = new WrittenFile()
+                                        // duplicate check matches the archive, not single files.
+                                        var addResult = new WrittenFile()
                                         {
                                             FileName = file,
                                             From = Path.Combine(tempResult.Path, fileName),
@@ -827,6 +831,12 @@ namespace AnhangExporter_Nacharchivierung
                                             FileType = Path.GetExtension(entry.FileName),
                                             TobitId = Path.GetFileNameWithoutExtension(file)
                                         }.ListAppend(xmlFile);
+                                        if (!addResult.Sucess)
+                                        {
+                                            errorAmount++;
+                                            errorBody += "Fehler beim anhängen der exportierten Datei an die XML Liste (\"" + xmlFile + "\"). Grund: " + addResult.Message + "<br/>";
+                                            Error("Fehler beim anhängen der exportierten Datei an die XML Liste (\"" + xmlFile + "\"). Grund: " + addResult.Message);
+                                        }
                                     }
                                 }
                             }
