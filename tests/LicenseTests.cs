@@ -131,6 +131,7 @@ namespace Tests
 
             var error = await Assert.ThrowsAsync<ApiException>(() => manager.ActivateAsync(Request));
             Assert.Equal((403, "Lizenz abgelehnt"), (error.Status, error.Message));
+            Assert.Equal("Lizenz abgelehnt", ((Exception)error).Message);
             Assert.Equal("/v2/license/activate", await served);
             Assert.Null(new Manager("Aktivieren", "SOFTWARE").Lizenz);
         }
@@ -179,6 +180,9 @@ namespace Tests
         {
             Assert.True("a.b@firma.de".IstEmail());
             Assert.False("a@b".IstEmail());
+            var ohneAt = Task.Run(() => new string('a', 40).IstEmail());
+            Assert.True(ohneAt.Wait(TimeSpan.FromSeconds(5)));
+            Assert.False(ohneAt.Result);
         }
     }
 }

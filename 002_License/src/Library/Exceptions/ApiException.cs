@@ -7,7 +7,7 @@ namespace License.Library.Exceptions
         public int Status { get; set; }
         public string Message { get; set; }
 
-        public ApiException(int status, string message)
+        public ApiException(int status, string message) : base(message)
         {
             Status = status;
             Message = message;
