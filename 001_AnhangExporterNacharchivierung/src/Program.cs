@@ -40,7 +40,7 @@ namespace AnhangExporter_Nacharchivierung
             [MarshalAs(UnmanagedType.LPStr)] string pwzMimeProposed,
             uint dwMimeFlags,
             out uint ppwzMimeOut,
-            uint dwReserverd);
+            uint dwReserved);
 
         [DllImport("urlmon.dll", CharSet = CharSet.Auto)]
         private static extern uint FindMimeFromData(
@@ -51,7 +51,7 @@ namespace AnhangExporter_Nacharchivierung
             [MarshalAs(UnmanagedType.LPStr)] string pwzMimeProposed,
             uint dwMimeFlags,
             out IntPtr ppwzMimeOut,
-            uint dwReserverd);
+            uint dwReserved);
 
         public static AnhangExporterSettings AnhangExporterSettings { get; set; }
         public static Account TobitAccount { get; set; }
@@ -99,7 +99,7 @@ namespace AnhangExporter_Nacharchivierung
 
             using (var fs = new FileStream(filename, FileMode.Open, FileAccess.Read))
             {
-                if (fs.Length >= 256)
+                if (fs.Length >= maxContent)
                 {
                     fs.Read(buffer, 0, maxContent);
                 }
@@ -113,7 +113,7 @@ namespace AnhangExporter_Nacharchivierung
                 // The buffer length 256 is always passed even for shorter files; the unused tail
                 // stays zero. A nonzero HRESULT is not checked, and a null pointer then gives a
                 // null string, not the fallback below.
-                FindMimeFromData(0, null, buffer, 256, null, 0, out IntPtr mimeout, 0);
+                FindMimeFromData(0, null, buffer, (uint)maxContent, null, 0, out IntPtr mimeout, 0);
                 string mime = Marshal.PtrToStringUni(mimeout);
                 Marshal.FreeCoTaskMem(mimeout);
                 return mime;
@@ -182,19 +182,19 @@ namespace AnhangExporter_Nacharchivierung
             foreach (CheckPfad pfad in AnhangExporterSettings.Pfade)
             {
                 var exportPfad = string.IsNullOrWhiteSpace(pfad.Export) ? AnhangExporterSettings.StandardExportPfad : pfad.Export;
-                var oImportFile = pfad.Import;
-                Log.Debug($"Starte Prüfung für Import: \"{oImportFile}\" und Export: \"{exportPfad}\"");
+                var importPfad = pfad.Import;
+                Log.Debug($"Starte Prüfung für Import: \"{importPfad}\" und Export: \"{exportPfad}\"");
 
                 DvApi32.Archive oArchive = null;
                 try
                 {
-                    oArchive = TobitAccount.GetArchive(oImportFile);
+                    oArchive = TobitAccount.GetArchive(importPfad);
                 }
                 catch (Exception ex)
                 {
                     errorAmount++;
                     errorBody += "XML Datei konnte nicht gelesen werden<br/>";
-                    Error("Das Programm konnte dass Tobit Archiv \"" + oImportFile + "\" nicht laden. Prüfen Sie noch einmal ob Sie richtige Pfade angegeben haben!");
+                    Error("Das Programm konnte dass Tobit Archiv \"" + importPfad + "\" nicht laden. Prüfen Sie noch einmal ob Sie richtige Pfade angegeben haben!");
                     Log.Error("Detaillierte Fehlermeldung: {ex}", ex);
                     continue;
                 }
@@ -276,7 +276,7 @@ namespace AnhangExporter_Nacharchivierung
                         {
                             // Zip attachments are opened from import path plus the file name of
                             // the archive path, not copied out first.
-                            HandleZipFile(attachment._Path, oImportFile, exportPfad, exportedFiles, pfad, xmlFile, Path.GetFileNameWithoutExtension(attachment._Path), ref missingAmount, ref errorAmount, ref errorBody, ref rearchivedAmount);
+                            HandleZipFile(attachment._Path, importPfad, exportPfad, exportedFiles, pfad, xmlFile, Path.GetFileNameWithoutExtension(attachment._Path), ref missingAmount, ref errorAmount, ref errorBody, ref rearchivedAmount);
                         }
                         else
                         {
@@ -406,8 +406,7 @@ namespace AnhangExporter_Nacharchivierung
                         var headerFile = File.ReadAllBytes(headerFilePath);
                         int pos = 0;
                         int ConstPos = 85;
-                        int Length = 111;
-                        var AnsiByte = new List<byte[]>();
+                        int Length;
                         var HeaderStrings = new List<string>() { "" };
                         while (pos + ConstPos < headerFile.Length)
                         {
@@ -418,16 +417,15 @@ namespace AnhangExporter_Nacharchivierung
                             {
                                 AnsiList.Add(headerFile[i]);
                             }
-                            AnsiByte.Add(AnsiList.ToArray());
 
                             // Registering the code page provider is needed for IBM437 under .NET;
                             // it is also done in Main, so repeating it per record is redundant but
                             // harmless.
                             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
-                            var encanHea = Encoding.GetEncoding("IBM437");
+                            var headerEncoding = Encoding.GetEncoding("IBM437");
 
-                            var text = encanHea.GetString(AnsiList.ToArray());
+                            var text = headerEncoding.GetString(AnsiList.ToArray());
                             // Keeps only characters from space to 'z', so '{', '|', '}', '~' and
                             // all non-ASCII letters such as umlauts are dropped from the recovered
                             // name.
@@ -446,7 +444,7 @@ namespace AnhangExporter_Nacharchivierung
                         // The last decoded record is taken as the attachment name; HeaderStrings
                         // starts with an empty entry so Last() never throws, but an empty header
                         // yields an empty name and extension.
-                        var fileName = HeaderStrings.ToArray().Last();
+                        var fileName = HeaderStrings.Last();
                         var fileExt = Path.GetExtension(fileName);
 
 
